@@ -1,0 +1,4 @@
+namespace QuavaZo;
+
+/// <summary>Which simulator we're talking to.</summary>
+public enum SimKind { MSFS, XPlane }
