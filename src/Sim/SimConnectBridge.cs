@@ -143,8 +143,8 @@ public sealed class SimConnectBridge : ISimBridge
             d.lat, d.lon, (int)d.altFt, (int)d.gs,
             d.hdg, d.pitch, d.bank, d.onGround != 0.0));
 
-        // Состояние транспондера 1 → 'S', любое другое → 'N'.
-        var x = (int)d.xpdrState == 1 ? 'S' : 'N';
+        // Состояние транспондера 0 (OFF) и 1 (STBY) → 'S', любое другое → 'N'.
+        var x = (int)d.xpdrState <= 1 ? 'S' : 'N';
         // Raised only on change. _lastXpdr starts as '\0', so the first sample always raises it.
         if (x != _lastXpdr)
         {
@@ -293,7 +293,10 @@ public sealed class SimConnectBridge : ISimBridge
 
     public void Dispose()
     {
-        // Only stops polling. _sim is not closed here.
+        // Stops polling and closes the connection, so the sim removes the traffic placed by it.
         _poll?.Dispose();
+        _sim?.Dispose();
+        _sim = null;
+        Connected = false;
     }
 }

@@ -182,7 +182,7 @@ public sealed class XPlaneBridge : ISimBridge
         if (x != _lastXpdr) { _lastXpdr = x; TransponderChanged?.Invoke(x); }
 
         var cm = new ComRadios(Mhz(_com1Khz), Mhz(_com2Khz),
-            ComSel: _comSel == 7 ? 2 : 1, Ch1Rx: _sel1 != 0, Ch2Rx: _sel2 != 0);
+            Active: _comSel == 7 ? 2 : 1, Rx1: _sel1 != 0, Rx2: _sel2 != 0);
         if (cm != _lastCom) { _lastCom = cm; ComChanged?.Invoke(cm); }
     }
 

@@ -185,7 +185,7 @@ namespace QuavaZo.Voice
             _cts = new CancellationTokenSource();
             var mono = WaveFormat.CreateIeeeFloatWaveFormat(SampleRate, 1);
             _mixer = new MixingSampleProvider(mono) { ReadFully = true };
-            _out = new WaveOutEvent { DesiredLatency = 120, DeviceNumber = _outDev };   // outputDevice = -1 → Windows-устройство по умолчанию
+            _out = new WaveOutEvent { NumberOfBuffers = 2, BufferMilliseconds = 60, DeviceNumber = _outDev };   // outputDevice = -1 → Windows-устройство по умолчанию; 2 × 60 = 120 мс
             _out.Init(_mixer.ToWaveProvider());
             _out.Play();
             // Each 20 ms buffer of 16-bit mono holds 1920 bytes, which is exactly one 960-sample
@@ -342,7 +342,7 @@ namespace QuavaZo.Voice
                 {
                     // The 3 s buffer drops overflow, so a stalled output cannot build up
                     // ever-growing delay.
-                    buf = new BufferedWaveProvider(new WaveFormat(SampleRate, 16, 1)) { BufferDuration = TimeSpan.FromSeconds(3), DiscardOnBufferOverflow = true };
+                    buf = new BufferedWaveProvider(new WaveFormat(SampleRate, 16, 1), TimeSpan.FromSeconds(3)) { DiscardOnBufferOverflow = true };
                     _incoming[cs] = buf;
                     // Each callsign's buffer joins the mixer once and stays in it for the rest of
                     // the session.
