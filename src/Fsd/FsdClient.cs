@@ -134,15 +134,17 @@ public sealed class FsdClient : IDisposable
     {
         var buf = new StringBuilder();
         var chunk = new byte[8192];
+        var utf8 = Encoding.UTF8.GetDecoder();
+        var chars = new char[Encoding.UTF8.GetMaxCharCount(chunk.Length)];
         try
         {
             while (!ct.IsCancellationRequested && _stream != null)
             {
                 int n = await _stream.ReadAsync(chunk, 0, chunk.Length, ct).ConfigureAwait(false);
                 if (n <= 0) break;
-                // Bytes are decoded one chunk at a time, so a multi-byte UTF-8 character that is
-                // split across two reads would come out garbled.
-                buf.Append(Encoding.UTF8.GetString(chunk, 0, n));
+                // One decoder keeps its state between reads, so a multi-byte UTF-8 character that
+                // is split across two reads comes out whole.
+                buf.Append(chars, 0, utf8.GetChars(chunk, 0, n, chars, 0));
                 int idx;
                 // A read may return several lines or only part of one. Only complete lines are
                 // dispatched, and any tail without a newline stays in the buffer for the next
