@@ -14,12 +14,15 @@ namespace QuavaZo
 
         private readonly AppSettings _settings;
         private bool _capturing;
+        private int _pttKey;
+        private string _pttKeyName;
 
         public SettingsWindow(AppSettings settings)
         {
             InitializeComponent();
             _settings = settings;
-            LblKey.Text = settings.PttKeyName;
+            _pttKey = settings.PttKey;
+            LblKey.Text = _pttKeyName = settings.PttKeyName;
 
             var ins = VoiceClient.InputDevices().Select(d => new DeviceItem(d.Id, d.Name)).ToList();
             var outs = VoiceClient.OutputDevices().Select(d => new DeviceItem(d.Id, d.Name)).ToList();
@@ -51,11 +54,10 @@ namespace QuavaZo
             if (!_capturing) return;
             // Keys pressed with Alt arrive as Key.System, and the real key is in SystemKey.
             var key = e.Key == Key.System ? e.SystemKey : e.Key;
-            // The key is written to the shared settings at once, so Cancel leaves the new PTT key
-            // in memory.
-            _settings.PttKey = KeyInterop.VirtualKeyFromKey(key);
-            _settings.PttKeyName = key.ToString();
-            LblKey.Text = _settings.PttKeyName;
+            // The key is kept in the window and written to the settings only by OnSave, so Cancel
+            // leaves the old PTT key.
+            _pttKey = KeyInterop.VirtualKeyFromKey(key);
+            LblKey.Text = _pttKeyName = key.ToString();
             _capturing = false;
             BtnCapture.Content = "Изменить";
             e.Handled = true;
@@ -70,6 +72,8 @@ namespace QuavaZo
             _settings.RadioEffects = ChkRadio.IsChecked == true;
             _settings.DemoMode = ChkDemo.IsChecked == true;
             _settings.Sim = CbSim.SelectedIndex == 1 ? SimKind.XPlane : SimKind.MSFS;
+            _settings.PttKey = _pttKey;
+            _settings.PttKeyName = _pttKeyName;
             _settings.Save();
             DialogResult = true;
         }

@@ -15,8 +15,8 @@ public interface ISimBridge : IDisposable
     event Action<char>? TransponderChanged;  // 'N' or 'O' from the sim panel
     event Action<ComRadios>? ComChanged;     // COM1/COM2 standby+active (MHz)
     void SetTransponder(char mode);
-    void SetActiveCom(int index);            // 0 = COM1, 1 = COM2
-    void SetComRx(int index, bool enabled);  // 0 = COM1, 1 = COM2 (receive)
+    void SetActiveCom(int index);            // 1 = COM1, 2 = COM2
+    void SetComRx(int index, bool enabled);  // 1 = COM1, 2 = COM2 (receive)
 
     /// <summary>Place a nearby multiplayer aircraft visibly in the sim.</summary>
     void UpdateTraffic(TrafficState t);
