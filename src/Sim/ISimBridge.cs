@@ -12,7 +12,7 @@ public interface ISimBridge : IDisposable
     /// <summary>
     /// The raised char is passed as the mode of SendPosition, so it must be a valid mode letter.
     /// </summary>
-    event Action<char>? TransponderChanged;  // 'N' or 'O' from the sim panel
+    event Action<char>? TransponderChanged;  // 'S' or 'N' from the sim panel
     event Action<ComRadios>? ComChanged;     // COM1/COM2 standby+active (MHz)
     void SetTransponder(char mode);
     void SetActiveCom(int index);            // 1 = COM1, 2 = COM2

@@ -44,7 +44,7 @@ public class FsdTests
         pilot.AtcUpdated += atc.Enqueue;
 
         tower.SendAtcPosition(55.97, 37.41, 18300);
-        Eventually.True(() => !atc.IsEmpty, "ATC на частоте");
+        Eventually.True(() => !atc.IsEmpty && !pilots.IsEmpty, "ATC на частоте, пилот в сети");
         Assert.Equal(("UUEE_TWR", "TWR", "18300", 55.97), (atc.First().Callsign, atc.First().Facility, atc.First().Frequency, atc.First().Lat));
         Assert.Equal(("AFL123", "Пилот"), (pilots.First().Callsign, pilots.First().RealName));
 

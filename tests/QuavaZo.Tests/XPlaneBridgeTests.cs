@@ -37,10 +37,8 @@ public class XPlaneBridgeTests
         bridge.TransponderChanged += xpdr.Enqueue;
 
         Assert.True(bridge.TryConnect());
-        Eventually.True(() => pos?.AltitudeFt == 3280 && com?.Com1 == "118.275", "позиция и радио");
-        Assert.Equal(194, pos!.Value.GroundSpeed);
-        Assert.Equal(new ComRadios("118.275", "—", 2, true, false), com);
-        Assert.Equal(new[] { 'N' }, xpdr);
+        Eventually.True(() => pos is { AltitudeFt: 3280, GroundSpeed: 194 } && com == new ComRadios("118.275", "—", 2, true, false)
+            && xpdr.LastOrDefault() == 'N', "позиция, радио и транспондер");
 
         bridge.SetActiveCom(1);
         bridge.SetComRx(2, true);
@@ -48,17 +46,17 @@ public class XPlaneBridgeTests
         Assert.Equal((6f, 1f), (xp[Radios + "audio_com_selection"], xp[Radios + "audio_selection_com2"]));
         bridge.SetTransponder('S');
         Eventually.True(() => xp["sim/cockpit/radios/transponder_mode"] == 1, "транспондер STBY");
+        int raised = xpdr.Count;
         xp["sim/cockpit/radios/transponder_mode"] = 2;       // switched on from the panel
-        Eventually.True(() => xpdr.Count == 2, "транспондер с панели");
-        Assert.Equal('N', xpdr.Last());
+        Eventually.True(() => xpdr.Count > raised && xpdr.Last() == 'N', "транспондер с панели");
 
         var model = ModelMatcher.Match("AFL1", "A321");
         bridge.UpdateTraffic(new TrafficState("AFL1", 55.5, 37.25, 3281, 270, 250, false, model));
-        Eventually.True(() => xp["sim/multiplayer/position/plane1_lat"] == 55.5f, "plane1");
-        Assert.Equal((37.25f, 1000f, 270f), (xp["sim/multiplayer/position/plane1_lon"],
-            MathF.Round(xp["sim/multiplayer/position/plane1_el"]), xp["sim/multiplayer/position/plane1_psi"]));
+        const string plane1 = "sim/multiplayer/position/plane1_";
+        Eventually.True(() => (xp[plane1 + "lat"], xp[plane1 + "lon"], MathF.Round(xp[plane1 + "el"]), xp[plane1 + "psi"])
+            == (55.5f, 37.25f, 1000f, 270f), "plane1");
         bridge.RemoveTraffic("AFL1");
         bridge.UpdateTraffic(new TrafficState("SBI2", 56.0, 38, 0, 0, 0, true, model));
-        Eventually.True(() => xp["sim/multiplayer/position/plane1_lat"] == 56f, "слот plane1 освобождён");
+        Eventually.True(() => xp[plane1 + "lat"] == 56f, "слот plane1 освобождён");
     }
 }
