@@ -23,7 +23,7 @@ public partial class MainWindow : Window
     private FlightPlan? _plan;
     private ConnectInfo? _info;                 // null — не подключены
     private OwnPosition _pos;
-    private long _lastPosSent = long.MinValue;
+    private long _lastPosSent;                  // Environment.TickCount64 последней позиции
     private char _xpdrMode = 'S';
     private ComRadios _com = new("—", "—", 1, false, false);
 

@@ -21,7 +21,6 @@ public struct SIMCONNECT_DATA_INITPOSITION
 
 public class SIMCONNECT_RECV_SIMOBJECT_DATA
 {
-    public uint dwRequestID, dwObjectID, dwDefineID;
     public object[] dwData = Array.Empty<object>();
 }
 
@@ -56,8 +55,9 @@ public sealed class SimConnect : IDisposable
     public event Action<SimConnect, SIMCONNECT_RECV_SIMOBJECT_DATA>? OnRecvSimobjectData;
     public event Action<SimConnect, SIMCONNECT_RECV_ASSIGNED_OBJECT_ID>? OnRecvAssignedObjectId;
 
-    private readonly Dictionary<uint, List<string>> _defs = new();
-    private readonly Dictionary<uint, Type> _structs = new();
+    // Definitions are added from the caller's thread while its timer requests data.
+    private readonly ConcurrentDictionary<uint, List<string>> _defs = new();
+    private readonly ConcurrentDictionary<uint, Type> _structs = new();
     private readonly Dictionary<uint, string> _events = new();
     private readonly Queue<Action> _messages = new();
     private readonly List<uint> _created = new();
@@ -66,11 +66,7 @@ public sealed class SimConnect : IDisposable
 
     public void AddToDataDefinition(Enum defineId, string datumName, string unitsName,
         SIMCONNECT_DATATYPE datumType, float epsilon, uint datumId)
-    {
-        var id = Convert.ToUInt32(defineId);
-        if (!_defs.TryGetValue(id, out var vars)) _defs[id] = vars = new List<string>();
-        vars.Add(datumName);
-    }
+        => _defs.GetOrAdd(Convert.ToUInt32(defineId), _ => new List<string>()).Add(datumName);
 
     public void RegisterDataDefineStruct<T>(Enum defineId) => _structs[Convert.ToUInt32(defineId)] = typeof(T);
 
@@ -86,8 +82,7 @@ public sealed class SimConnect : IDisposable
         var fields = Fields(type);
         for (int i = 0; i < fields.Length; i++)
             fields[i].SetValue(box, vars.TryGetValue(_defs[def][i], out var v) ? v : 0.0);
-        var msg = new SIMCONNECT_RECV_SIMOBJECT_DATA
-        { dwRequestID = Convert.ToUInt32(requestId), dwObjectID = objectId, dwDefineID = def, dwData = new[] { box } };
+        var msg = new SIMCONNECT_RECV_SIMOBJECT_DATA { dwData = new[] { box } };
         lock (_messages) _messages.Enqueue(() => OnRecvSimobjectData?.Invoke(this, msg));
     }
 
