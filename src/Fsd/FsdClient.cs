@@ -250,8 +250,9 @@ public sealed class FsdClient : IDisposable
             }
             else if (line.StartsWith("$ER"))
             {
+                // $ER<from>:<to>:<code>:<param>:<text>
                 var p = line.Substring(3).Split(':');
-                ErrorReceived?.Invoke(Get(p, 2), Get(p, 3));
+                ErrorReceived?.Invoke(Get(p, 2), LastField(line, 4));
             }
         }
         catch { /* tolerate malformed lines */ }

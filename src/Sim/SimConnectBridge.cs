@@ -46,6 +46,7 @@ public sealed class SimConnectBridge : ISimBridge
 
     public bool TryConnect()
     {
+        Dispose();   // a new connection replaces the old one and its timer
         try
         {
             // With no window handle, messages are not posted to a window. They are pulled by
@@ -96,6 +97,8 @@ public sealed class SimConnectBridge : ISimBridge
                 // at creation. Moving the callsign from pending to known lets UpdateTraffic switch
                 // from creating to moving it.
                 if (_trReq.TryGetValue(d.dwRequestID, out var cs)) { _trObj[cs] = d.dwObjectID; _trReq.Remove(d.dwRequestID); }
+                // Traffic removed before its id arrived is taken out of the sim now.
+                else _sim?.AIRemoveObject(d.dwObjectID, (Req)(int)_trSeq++);
             };
 
             Connected = true;
@@ -112,6 +115,7 @@ public sealed class SimConnectBridge : ISimBridge
         }
         catch (Exception ex)
         {
+            Dispose();   // setup failed after the connection was made
             StatusChanged?.Invoke($"SimConnect недоступен: {ex.Message}");
             return false;
         }
@@ -119,11 +123,14 @@ public sealed class SimConnectBridge : ISimBridge
 
     /// <summary>
     /// Dispatches queued messages, which fires the handlers above, then re-issues the data request.
-    /// Failures are swallowed so one bad tick does not stop the timer.
+    /// Failures are swallowed so one bad tick does not stop the timer; a broken link (COMException,
+    /// the simulator has gone) is reported once.
     /// </summary>
     private void Pump()
     {
-        try { _sim?.ReceiveMessage(); } catch { }
+        try { _sim?.ReceiveMessage(); }
+        catch (COMException) { if (Connected) { Connected = false; StatusChanged?.Invoke("SimConnect: связь с симулятором потеряна"); } }
+        catch { }
         try
         {
             _sim?.RequestDataOnSimObject(
@@ -293,10 +300,12 @@ public sealed class SimConnectBridge : ISimBridge
 
     public void Dispose()
     {
-        // Stops polling and closes the connection, so the sim removes the traffic placed by it.
+        // Stops polling and closes the connection, so the sim removes the traffic placed by it; the
+        // traffic definition and object ids go with the connection.
         _poll?.Dispose();
         _sim?.Dispose();
         _sim = null;
         Connected = false;
+        _trDefReady = false; _trObj.Clear(); _trReq.Clear();
     }
 }

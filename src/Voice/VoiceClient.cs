@@ -176,9 +176,10 @@ namespace QuavaZo.Voice
         public void Start(string host, int port, string callsign, int freqKhz,
             int inputDevice = 0, int outputDevice = -1, bool radioEffects = true)
         {
+            // Start can be called again, so the previous session (timers, devices, socket, decoders)
+            // is released before a new one is made.
+            Stop();
             _callsign = callsign; _txFreq = freqKhz; _inDev = inputDevice; _outDev = outputDevice; _radio = radioEffects;
-            // Start can be called again, so the previous socket is released before a new one is
-            // made.
             try { _udp.Dispose(); } catch { }                 // старый сокет — иначе утечка порта
             _udp = new UdpClient();
             _udp.Connect(host, port);
@@ -294,7 +295,8 @@ namespace QuavaZo.Voice
             while (!ct.IsCancellationRequested)
             {
                 UdpReceiveResult r;
-                try { r = await _udp.ReceiveAsync(ct); } catch { break; }
+                // A reset reported by the connected socket (server briefly away) is not the end.
+                try { r = await _udp.ReceiveAsync(ct); } catch (SocketException) { continue; } catch { break; }
                 var buf = r.Buffer;
                 // A pong then falls through to the next check, which skips it because its type is
                 // not 2.
@@ -351,8 +353,9 @@ namespace QuavaZo.Voice
             }
             // The buffer has room for 6 frames (120 ms), the longest Opus frame.
             var pcm = new short[FrameSize * 6];
-            // n is the number of decoded samples for mono audio.
-            int n = dec.Decode(data.AsSpan(off, len), pcm.AsSpan(), FrameSize);
+            // n is the number of decoded samples for mono audio; a damaged packet is skipped.
+            int n;
+            try { n = dec.Decode(data.AsSpan(off, len), pcm.AsSpan(), pcm.Length); } catch (OpusException) { return; }
             if (n <= 0) return;
             // Радиоэффект по позывному — до сведения в микс.
             if (_radio)
@@ -392,6 +395,6 @@ namespace QuavaZo.Voice
 
         private static byte[] ClientIdBytes => Encoding.ASCII.GetBytes(ClientId);
 
-        public void Dispose() => Stop();
+        public void Dispose() { Stop(); _enc.Dispose(); }
     }
 }

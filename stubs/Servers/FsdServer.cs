@@ -76,7 +76,7 @@ public sealed class FsdServer : IDisposable
             {
                 if (c.Callsign != null || _clients.ContainsKey(f[0]))
                 {
-                    c.Send($"$ERserver:{f[0]}:005:Callsign in use");
+                    c.Send($"$ERserver:{f[0]}:001::Callsign in use");
                     return false;
                 }
                 _clients[c.Callsign = f[0]] = c;

@@ -54,6 +54,7 @@ public class FsdTests
         await twin.ConnectAsync("127.0.0.1", server.Port);
         twin.LoginPilot("AFL123", "2000", "pw", "Двойник");
         Eventually.True(() => !errors.IsEmpty, "ошибка: позывной занят");
+        Assert.Equal("001 Callsign in use", errors.Single());
 
         pilot.Logout();
         Eventually.True(() => removed.Contains("AFL123"), "пилот вышел");
