@@ -180,7 +180,6 @@ namespace QuavaZo.Voice
             // is released before a new one is made.
             Stop();
             _callsign = callsign; _txFreq = freqKhz; _inDev = inputDevice; _outDev = outputDevice; _radio = radioEffects;
-            try { _udp.Dispose(); } catch { }                 // старый сокет — иначе утечка порта
             _udp = new UdpClient();
             _udp.Connect(host, port);
             _cts = new CancellationTokenSource();
