@@ -65,10 +65,9 @@ public class VoiceTests
         Thread.Sleep(200);
         using var restarted = new VoiceServer(IPAddress.Loopback, port);
         restarted.Start();
-        listener.SetRadios(122800, new[] { 122800 });
-        Thread.Sleep(200);
 
-        // A peer sends a damaged packet, then 40 ms Opus frames.
+        // A peer sends a damaged packet, then 40 ms Opus frames. The heartbeat goes again each time:
+        // one sent before the receive loop has taken the reset gets the reset and is lost.
         using var peer = new UdpClient();
         peer.Connect(IPAddress.Loopback, port);
         using var enc = OpusCodecFactory.CreateEncoder(48000, 1, OpusApplication.OPUS_APPLICATION_VOIP);
@@ -78,8 +77,14 @@ public class VoiceTests
         {
             foreach (var f in frames) peer.Send(VoicePacket("AFL9", 122800, f));
         }
-        Talk(new byte[] { 3, 0 }, frame, frame, frame, frame, frame);
-        Eventually.True(() => Loudest(speaker.Played()) > 0.25, "кадры 40 мс слышны после перезапуска сервера");
+        Eventually.True(() =>
+        {
+            listener.SetRadios(122800, new[] { 122800 });
+            Thread.Sleep(100);
+            Talk(new byte[] { 3, 0 }, frame, frame, frame, frame, frame);
+            Thread.Sleep(200);
+            return Loudest(speaker.Played()) > 0.25;
+        }, "кадры 40 мс слышны после перезапуска сервера");
 
         Join(listener, port, "AFL2", 122800, false);   // Start again, without Stop
         Assert.Equal(PlaybackState.Stopped, speaker.PlaybackState);
