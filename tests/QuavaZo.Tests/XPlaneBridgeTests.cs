@@ -46,6 +46,9 @@ public class XPlaneBridgeTests
         Assert.Equal((6f, 1f), (xp[Radios + "audio_com_selection"], xp[Radios + "audio_selection_com2"]));
         bridge.SetTransponder('S');
         Eventually.True(() => xp["sim/cockpit/radios/transponder_mode"] == 1, "транспондер STBY");
+        // COM2 comes after the transponder in each reply: once it shows, the bridge has read STBY back.
+        xp[Radios + "com2_frequency_hz_833"] = 121500;
+        Eventually.True(() => com?.Com2 == "121.500", "COM2 после STBY");
         int raised = xpdr.Count;
         xp["sim/cockpit/radios/transponder_mode"] = 2;       // switched on from the panel
         Eventually.True(() => xpdr.Count > raised && xpdr.Last() == 'N', "транспондер с панели");
