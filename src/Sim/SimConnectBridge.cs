@@ -17,8 +17,8 @@ public sealed class SimConnectBridge : ISimBridge
     private enum Grp : uint { Highest = 1 }
 
     private System.Threading.Timer? _poll;
-    private System.Collections.Generic.Dictionary<uint, string> _trReq = new();
-    private System.Collections.Generic.Dictionary<string, uint> _trObj = new();
+    private Dictionary<uint, string> _trReq = new();
+    private Dictionary<string, uint> _trObj = new();
     private uint _trSeq = 1000;
     private char _lastXpdr = '\0';
     private const int WM_USER_SIMCONNECT = 0x0402;
@@ -98,7 +98,7 @@ public sealed class SimConnectBridge : ISimBridge
                 // from creating to moving it.
                 if (_trReq.TryGetValue(d.dwRequestID, out var cs)) { _trObj[cs] = d.dwObjectID; _trReq.Remove(d.dwRequestID); }
                 // Traffic removed before its id arrived is taken out of the sim now.
-                else _sim?.AIRemoveObject(d.dwObjectID, (Req)(int)_trSeq++);
+                else _sim?.AIRemoveObject(d.dwObjectID, (Req)_trSeq++);
             };
 
             Connected = true;
@@ -272,7 +272,7 @@ public sealed class SimConnectBridge : ISimBridge
                 Airspeed = (uint)Math.Max(0, t.GroundSpeed),
             };
             // On failure, the pending entry is dropped so the next update retries creation.
-            try { _sim.AICreateNonATCAircraft(TitleFor(t.Model), t.Callsign, init, (Req)(int)rq); }
+            try { _sim.AICreateNonATCAircraft(TitleFor(t.Model), t.Callsign, init, (Req)rq); }
             catch { _trReq.Remove(rq); }
         }
     }
@@ -281,11 +281,11 @@ public sealed class SimConnectBridge : ISimBridge
     {
         if (_sim is not null && _trObj.TryGetValue(callsign, out var id))
         {
-            try { _sim.AIRemoveObject(id, (Req)(int)_trSeq++); } catch { }
+            try { _sim.AIRemoveObject(id, (Req)_trSeq++); } catch { }
         }
         _trObj.Remove(callsign);
         // Iterates over a copy because entries are removed from _trReq during the loop.
-        foreach (var k in new System.Collections.Generic.List<KeyValuePair<uint, string>>(_trReq))
+        foreach (var k in new List<KeyValuePair<uint, string>>(_trReq))
             if (k.Value == callsign) _trReq.Remove(k.Key);
     }
 
