@@ -102,8 +102,8 @@ namespace QuavaZo.Voice
         /// <summary>Версия приложения из атрибутов сборки: 1.2.4+abc → 1.2.4.</summary>
         private static string ResolveVersion()
         {
-            var asm = System.Reflection.Assembly.GetExecutingAssembly();
-            string v = asm.GetCustomAttribute<System.Reflection.AssemblyInformationalVersionAttribute>()?.InformationalVersion
+            var asm = Assembly.GetExecutingAssembly();
+            string v = asm.GetCustomAttribute<AssemblyInformationalVersionAttribute>()?.InformationalVersion
                        ?? asm.GetName().Version?.ToString() ?? "1.0";
             int plusPos = v.IndexOf('+');
             // The build suffix after '+' is dropped, so "1.2.4+abc" becomes "1.2.4".
@@ -183,14 +183,14 @@ namespace QuavaZo.Voice
             _udp = new UdpClient();
             _udp.Connect(host, port);
             _cts = new CancellationTokenSource();
-            var mono = WaveFormat.CreateIeeeFloatWaveFormat(SampleRate, 1);
+            var mono = WaveFormat.CreateIeeeFloatWaveFormat(SampleRate, Channels);
             _mixer = new MixingSampleProvider(mono) { ReadFully = true };
             _out = new WaveOutEvent { NumberOfBuffers = 2, BufferMilliseconds = 60, DeviceNumber = _outDev };   // outputDevice = -1 → Windows-устройство по умолчанию; 2 × 60 = 120 мс
             _out.Init(_mixer.ToWaveProvider());
             _out.Play();
             // Each 20 ms buffer of 16-bit mono holds 1920 bytes, which is exactly one 960-sample
             // Opus frame.
-            _mic = new WaveInEvent { DeviceNumber = _inDev, WaveFormat = new WaveFormat(SampleRate, 16, 1), BufferMilliseconds = 20 };
+            _mic = new WaveInEvent { DeviceNumber = _inDev, WaveFormat = new WaveFormat(SampleRate, 16, Channels), BufferMilliseconds = 20 };
             _mic.DataAvailable += OnMic;
             _mic.StartRecording();
             // Without this, the pong timeout would start from zero and report a lost connection
@@ -343,7 +343,7 @@ namespace QuavaZo.Voice
                 {
                     // The 3 s buffer drops overflow, so a stalled output cannot build up
                     // ever-growing delay.
-                    buf = new BufferedWaveProvider(new WaveFormat(SampleRate, 16, 1), TimeSpan.FromSeconds(3)) { DiscardOnBufferOverflow = true };
+                    buf = new BufferedWaveProvider(new WaveFormat(SampleRate, 16, Channels), TimeSpan.FromSeconds(3)) { DiscardOnBufferOverflow = true };
                     _incoming[cs] = buf;
                     // Each callsign's buffer joins the mixer once and stays in it for the rest of
                     // the session.
