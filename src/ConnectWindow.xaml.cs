@@ -39,7 +39,7 @@ public partial class ConnectWindow : Window
 
         // Server and port are fixed here, not taken from the dialog or settings.
         Result = new ConnectInfo(callsign, cid, TbPass.Password, TbName.Text.Trim(),
-            "fsd.example", 6809, ChkObserver.IsChecked == true, "", "", "", "");
+            "fsd.example", Fsd.FsdClient.DefaultPort, ChkObserver.IsChecked == true, "", "", "", "");
 
         if (_settings != null)
         {
