@@ -279,8 +279,7 @@ public sealed class FsdClient : IDisposable
         // PBH bits: pitch 31-22, bank 21-12, heading 11-2 (V3)
         if (!uint.TryParse(s, out var pbh)) return 0;
         // This takes bits 11..2, which is the inverse of EncodePbh; 256 gives 90 degrees.
-        double h = ((pbh >> 2) & 0x3FF) / 1024.0 * 360.0;
-        return h;
+        return ((pbh >> 2) & 0x3FF) / 1024.0 * 360.0;
     }
 
     /// <summary>
