@@ -31,23 +31,23 @@ public sealed class XPlaneBridge : ISimBridge
     // полей ответа X-Plane для одного RREF-запроса.
     private static readonly (int id, string dref)[] Subs =
     {
-        (1,  "sim/flightmodel/position/latitude"),
-        (2,  "sim/flightmodel/position/longitude"),
-        (3,  "sim/flightmodel/position/elevation"),
-        (4,  "sim/flightmodel/position/groundspeed"),
-        (5,  "sim/flightmodel/position/psi"),
-        (6,  "sim/flightmodel/position/theta"),
-        (7,  "sim/flightmodel/position/phi"),
-        (8,  "sim/flightmodel/failures/onground_any"),
-        (9,  "sim/cockpit/radios/transponder_mode"),
-        (10, "sim/cockpit2/radios/actuators/com1_frequency_hz_833"),
-        (11, "sim/cockpit2/radios/actuators/com2_frequency_hz_833"),
-        (12, "sim/cockpit2/radios/actuators/audio_com_selection"),
-        (13, "sim/cockpit2/radios/actuators/audio_selection_com1"),
-        (14, "sim/cockpit2/radios/actuators/audio_selection_com2"),
+        (I_LAT,     "sim/flightmodel/position/latitude"),
+        (I_LON,     "sim/flightmodel/position/longitude"),
+        (I_ELEV,    "sim/flightmodel/position/elevation"),
+        (I_GS,      "sim/flightmodel/position/groundspeed"),
+        (I_HDG,     "sim/flightmodel/position/psi"),
+        (I_PITCH,   "sim/flightmodel/position/theta"),
+        (I_BANK,    "sim/flightmodel/position/phi"),
+        (I_ONGND,   "sim/flightmodel/failures/onground_any"),
+        (I_XPDR,    "sim/cockpit/radios/transponder_mode"),
+        (I_COM1,    "sim/cockpit2/radios/actuators/com1_frequency_hz_833"),
+        (I_COM2,    "sim/cockpit2/radios/actuators/com2_frequency_hz_833"),
+        (I_COMSEL,  "sim/cockpit2/radios/actuators/audio_com_selection"),
+        (I_SEL1,    "sim/cockpit2/radios/actuators/audio_selection_com1"),
+        (I_SEL2,    "sim/cockpit2/radios/actuators/audio_selection_com2"),
     };
     /// <summary>
-    /// These must equal the ids in Subs. Store dispatches on the index X-Plane echoes back.
+    /// The ids in Subs. Store dispatches on the index X-Plane echoes back.
     /// </summary>
     private const int I_LAT = 1, I_LON = 2, I_ELEV = 3, I_GS = 4, I_HDG = 5,
                       I_PITCH = 6, I_BANK = 7, I_ONGND = 8, I_XPDR = 9,
