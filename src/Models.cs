@@ -34,7 +34,7 @@ namespace QuavaZo
         }
     }
 
-    // Строка нетранспондерного трафика.
+    // Строка таблицы трафика.
     public sealed class TrafficRow : NotifyBase
     {
         public string Callsign { get; }
